@@ -199,7 +199,7 @@ namespace Zentatra
             // A 2-unit line along the bottom fades from 70 % Signal to transparent over the left
             // 60 % of the width.
             using (var b = new LinearGradientBrush(new RectangleF(0, h - 2, l * 0.6f, 2),
-                Theme.Alpha(Theme.Signal, 0.7), Color.FromArgb(0, Theme.Signal), 0))
+                Theme.Alpha(Theme.Signal, 0.7), Color.FromArgb(0, Theme.Signal), 0f))
                 g.FillRectangle(b, 0, h - 2, l * 0.6f, 2);
             if (Region != null) Theme.Contour(g, new RectangleF(0.5f, 0.5f, l - 1, h - 1), 10, Theme.Relief, 1);
         }

@@ -15,8 +15,8 @@ using System.Windows.Forms;
 namespace Zentatra
 {
     /// <summary>
-    /// Picks the branch in Zone.Dessiner; Normal and Icone share the default branch, and Icone only
-    /// changes the radius and the icon size.
+    /// Picks the branch in Zone.Dessiner; Normal, Fantome and Icone share the default branch, and
+    /// Icone only changes the radius and the icon size.
     /// </summary>
     internal enum GenreZone
     {
@@ -25,6 +25,7 @@ namespace Zentatra
         Secondaire,  // bouton neutre sur fond de relief
         Danger,      // action dangereuse, en rouge
         Icone,       // petit bouton à icône
+        Fantome,     // zone nue : rien au repos, teinte au survol
     }
 
     // Une zone cliquable et animée : survol, appui, éclat, bulle, focus.

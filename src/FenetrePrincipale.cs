@@ -218,7 +218,7 @@ namespace Zentatra
 
 			// The gradient runs from Filet to transparent white, so the divider fades out toward
 			// the right.
-			using (var filet = new LinearGradientBrush(new RectangleF(48, 202, 324, 1), Theme.Filet, Color.FromArgb(0,255,255,255), 0)) {
+			using (var filet = new LinearGradientBrush(new RectangleF(48, 202, 324, 1), Theme.Filet, Color.FromArgb(0,255,255,255), 0f)) {
 				using (var p = new Pen(filet,1f)) g.DrawLine(p, 48, 202.5f, 372, 202.5f);
 			}
 			Theme.Espace(g, "MOT DE PASSE", Theme.Corps(10.5f, true), Theme.Texte3, 48, 220, 1.6f);

@@ -9,6 +9,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Security.Cryptography;
 using System.ServiceProcess;
 using System.Windows.Forms;
 
@@ -47,7 +48,7 @@ static class Programme
         return MainAgent(args);
     }
 
-    /// <summary>Mode agent : /hote, /installer, /desinstaller.</summary>
+    /// <summary>Mode agent : /hote, /installer, /desinstaller, /qs.</summary>
     static int MainAgent(string[] args)
     {
         // Keys ignore case, and a repeated switch keeps its last value.
@@ -63,8 +64,8 @@ static class Programme
             opts[id < 0 ? val : val.Substring(0, id)] = id < 0 ? "" : val.Substring(id + 1);
         }
 
-        // Precedence is hote, then installer, then desinstaller, whatever order the arguments came
-        // in.
+        // Precedence is hote, then installer, then desinstaller, then qs, whatever order the
+        // arguments came in.
         if (opts.ContainsKey("hote"))
             return LancerHoteAgent();
 
@@ -113,8 +114,45 @@ static class Programme
             catch { return 1; }
         }
 
+        if (opts.ContainsKey("qs"))
+            return LancerQs(opts);
+
         // Sans argument : installateur.
         Application.Run(new FenetreInstallation());
+        return 0;
+    }
+
+    /// <summary>
+    /// QS : fenêtre principale et mot de passe de session, tiré au hasard en mémoire et renouvelé
+    /// après chaque session.
+    /// </summary>
+    static int LancerQs(Dictionary<string, string> opts)
+    {
+        string mdp = null;
+        Action regenerer = () =>
+        {
+            // Eight characters without look-alikes (no 0/o, 1/l/i), short enough for the window's
+            // password row.
+            const string alphabet = "abcdefghjkmnpqrstuvwxyz23456789";
+            byte[] octets = new byte[8];
+            using (RandomNumberGenerator rng = RandomNumberGenerator.Create()) rng.GetBytes(octets);
+            char[] c = new char[octets.Length];
+            for (int i = 0; i < c.Length; i++) c[i] = alphabet[octets[i] % alphabet.Length];
+            mdp = new string(c);
+        };
+        regenerer();
+        string serveur;
+        opts.TryGetValue("serveur", out serveur);
+        Hote h = new Hote(string.IsNullOrEmpty(serveur) ? Config.Serveur : serveur, new OptionsHote
+        {
+            Id = Agent.CalculerId(),
+            Utilisateur = () => Environment.UserName,
+            MotDePasseActuel = () => mdp,
+            RegenererMotDePasse = regenerer,
+            VerifierMdp = essai => essai == mdp,
+        });
+        // Returns when the QS window is closed.
+        Application.Run(h.Contexte);
         return 0;
     }
 
