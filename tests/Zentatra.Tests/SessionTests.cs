@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Windows.Forms;
@@ -129,6 +130,33 @@ namespace Zentatra.Tests
                 Aide.Attendre(() => Sur(ui, () => b.Confidentialite), quoi: "confidentialité");
                 Assert.Equal(System.IO.Path.Combine(Fichiers.DossierPersonnalise, "rapport.txt"), Sur(ui, () => b.DernierFichier));
                 Fichiers.DossierPersonnalise = null;
+            });
+        }
+
+        [Fact]
+        public void Fichier_choisi_au_bandeau_part_vers_le_technicien()
+        {
+            string chemin = System.IO.Path.Combine(Aide.DossierTemp(), "journal.txt");
+            System.IO.File.WriteAllText(chemin, "Bonjour");
+            AvecHote((h, ui, r) =>
+            {
+                OuvrirAvecAccord(ui, r);
+                Bandeau b = Trouver<Bandeau>(ui);
+                // Mono's file dialog: the name is typed in and Open pressed, as the user would.
+                System.Windows.Forms.Timer t = new System.Windows.Forms.Timer { Interval = 100 };
+                t.Tick += (s, e) =>
+                {
+                    Form d = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "DialogForm" && f.Visible);
+                    if (d == null) return;
+                    t.Stop();
+                    const BindingFlags prive = BindingFlags.NonPublic | BindingFlags.Instance;
+                    object dialogue = d.GetType().GetField("owner", prive).GetValue(d);
+                    ((ComboBox)typeof(FileDialog).GetField("fileNameComboBox", prive).GetValue(dialogue)).Text = chemin;
+                    ((Button)typeof(FileDialog).GetField("openSaveButton", prive).GetValue(dialogue)).PerformClick();
+                };
+                Sur(ui, () => { t.Start(); Aide.Cliquer(b, "envoyer"); });
+                r.Attendre("\"t\":\"fichier\",\"nom\":\"journal.txt\",\"donnees\":7");
+                Assert.Equal("Bonjour", System.IO.File.ReadAllText(System.IO.Path.Combine(r.Dossier, "fichiers", "journal.txt")));
             });
         }
 
