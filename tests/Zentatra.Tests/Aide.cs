@@ -44,10 +44,11 @@ namespace Zentatra.Tests
         {
             using (Process p = Demarrer(args, dossier))
             {
-                string sortie = p.StandardOutput.ReadToEndAsync().Result;
+                // Both pipes are drained at once, so a chatty stderr cannot block the child.
+                var sortie = p.StandardOutput.ReadToEndAsync();
                 string erreurs = p.StandardError.ReadToEnd();
                 Assert.True(p.WaitForExit(ms), "le programme ne s'est pas terminé");
-                return (p.ExitCode, sortie, erreurs);
+                return (p.ExitCode, sortie.Result, erreurs);
             }
         }
 
