@@ -154,7 +154,9 @@ namespace Zentatra
         {
             string demandeur = Connexion.Texte(m, "tech") ?? "";
             string raison = null;
-            if (!options.VerifierMdp(Connexion.Texte(m, "mdp"))) raison = "Mot de passe incorrect.";
+            // One session at a time: the open one goes on unchanged.
+            if (enSession) raison = "Une session est déjà en cours sur ce poste.";
+            else if (!options.VerifierMdp(Connexion.Texte(m, "mdp"))) raison = "Mot de passe incorrect.";
             else if (options.AccordRequis != null && options.AccordRequis())
             {
                 bool accepte = false, expire = false;

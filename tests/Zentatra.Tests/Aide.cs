@@ -158,6 +158,12 @@ namespace Zentatra.Tests
         }
     }
 
+    /// <summary>For test classes that write agent.json: xunit disposes each one after its test, so none is left behind.</summary>
+    public abstract class SansConfigResiduelle : IDisposable
+    {
+        public void Dispose() { Aide.EffacerConfig(); }
+    }
+
     /// <summary>stubs/relais, the relay and technician's console stand-in, driven through its stdin and stdout.</summary>
     sealed class Relais : IDisposable
     {

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Zentatra.Tests
 {
-    public class FenetresTests
+    public class FenetresTests : SansConfigResiduelle
     {
         static string Message(FenetreInstallation f) { return Aide.Champ<string>(f, "message"); }
 

@@ -49,7 +49,7 @@ namespace Zentatra.Tests
         }
     }
 
-    public class HoteTests
+    public class HoteTests : SansConfigResiduelle
     {
         [Fact]
         public void Salue_le_relais_et_n_ouvre_la_session_que_sur_le_bon_mot_de_passe()

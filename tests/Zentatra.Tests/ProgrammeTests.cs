@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Zentatra.Tests
 {
-    public class ProgrammeTests
+    public class ProgrammeTests : SansConfigResiduelle
     {
         static readonly Type Programme = typeof(Hote).Assembly.GetType("Zentatra.Programme");
 

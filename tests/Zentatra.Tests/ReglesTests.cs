@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Zentatra.Tests
 {
-    public class ReglesTests
+    public class ReglesTests : SansConfigResiduelle
     {
         [Fact]
         public void Mot_de_passe_local_sale_et_verifie()
@@ -34,7 +34,6 @@ namespace Zentatra.Tests
             Directory.CreateDirectory(ConfigAgent.Dossier);
             File.WriteAllText(Path.Combine(ConfigAgent.Dossier, "agent.json"), "pas du JSON");
             Assert.Null(ConfigAgent.Charger());
-            Aide.EffacerConfig();
         }
 
         [Fact]

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Zentatra.Tests
 {
-    public class SessionTests
+    public class SessionTests : SansConfigResiduelle
     {
         /// <summary>Runs the script beside the UI loop; the loop ends with the script.</summary>
         static void PendantBoucle(Func<int> boucle, Action script, Action fin)
@@ -95,6 +95,22 @@ namespace Zentatra.Tests
                 Trouver<FenetreAccord>(ui);
                 Assert.Contains("pas répondu", r.Attendre("\"ok\":false", FenetreAccord.DUREE + 5000, n));
                 Assert.Null(Sur(ui, () => Aide.Fenetre<Bandeau>()));
+            });
+        }
+
+        [Fact]
+        public void Seconde_demande_pendant_la_session_refusee_et_rien_ne_reste_apres_la_fin()
+        {
+            AvecHote((h, ui, r) =>
+            {
+                OuvrirAvecAccord(ui, r);
+                int n = r.Lignes.Length;
+                r.Envoyer("{\"t\":\"demande\",\"tech\":\"Zoé\",\"mdp\":\"" + Aide.Mdp + "\"}");
+                // A consent window opened by mistake answers within its 30 s, so a failure cannot hang the loop.
+                Assert.Contains("déjà en cours", r.Attendre("\"t\":\"demande\",\"ok\":false", FenetreAccord.DUREE + 5000, n));
+                r.Envoyer("{\"t\":\"fin\"}");
+                Aide.Attendre(() => Sur(ui, () => Aide.Fenetre<Bandeau>()) == null, quoi: "fin");
+                Sur(ui, () => Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), f => f.Visible));
             });
         }
 
