@@ -172,6 +172,7 @@ namespace Zentatra.Tests
                 };
                 Sur(ui, () => { t.Start(); Aide.Cliquer(b, "envoyer"); });
                 r.Attendre("\"t\":\"fichier\",\"nom\":\"journal.txt\",\"donnees\":7");
+                r.Attendre("relais: fichier reçu");
                 Assert.Equal("Bonjour", System.IO.File.ReadAllText(System.IO.Path.Combine(r.Dossier, "fichiers", "journal.txt")));
             });
         }
