@@ -22,24 +22,24 @@ namespace Zentatra
         [ThreadStatic] static IntPtr attache;
 
         /// <summary>Nom du bureau d'entrée ("Default" quand le bureau de l'utilisateur est affiché), null si inconnu.</summary>
-        public static string NomEntree()
-        {
-            IntPtr h = Natif.OpenInputDesktop(0, false, Natif.MAXIMUM_ALLOWED);
-            if (h == IntPtr.Zero) return null;
-            try { return Nom(h); }
-            finally { Natif.CloseDesktop(h); }
-        }
+        public static string NomEntree() { return Ouvrir(false); }
 
         /// <summary>
         /// Returns the input desktop's name (null when unknown) and, when Actif, attaches the
-        /// calling thread to it; the desktop attached before is closed.
+        /// calling thread to it.
         /// </summary>
-        public static string Suivre()
+        public static string Suivre() { return Ouvrir(Actif); }
+
+        /// <summary>
+        /// Opens the input desktop and reads its name; attached, it stays open and the desktop
+        /// attached before is closed, else it is closed at once.
+        /// </summary>
+        static string Ouvrir(bool attacher)
         {
             IntPtr h = Natif.OpenInputDesktop(0, false, Natif.MAXIMUM_ALLOWED);
             if (h == IntPtr.Zero) return null;
             string nom = Nom(h);
-            if (Actif && Natif.SetThreadDesktop(h))
+            if (attacher && Natif.SetThreadDesktop(h))
             {
                 if (attache != IntPtr.Zero) Natif.CloseDesktop(attache);
                 attache = h;
