@@ -453,6 +453,9 @@ namespace Zentatra
                             // tries again.
                             _hote = Lancer(session);
                             _sessionHote = session;
+                            // A stop that came during the launch has already run Tuer, so this
+                            // copy is killed here.
+                            if (!_actif) Tuer();
                         }
                     }
                 }

@@ -260,6 +260,7 @@ namespace Zentatra
                 using (var b = new SolidBrush(Theme.Signal))
                     g.DrawString(chrono, Theme.Mono(13), b, x, bx + 0.5f, sf);
                 x += g.MeasureString(chrono, Theme.Mono(13), 1000, sf).Width + 10;
+                sf.Dispose();
             }
 
             // The x < 300 test keeps the 82-wide badge left of the separator at 386.

@@ -424,7 +424,8 @@ namespace Zentatra
         public Bitmap Apercu(float echelle)
         {
             // Sets k and reruns Placer, so the image can be made at any scale, whatever the
-            // screen.
+            // screen; both are put back afterwards for the window on screen.
+            float kEcran = k;
             k = echelle;
             Placer();
             // The 24-bit image has no alpha, and the background is painted straight onto it
@@ -438,6 +439,8 @@ namespace Zentatra
                 Rendre(g);
                 ApercuControles(g);
             }
+            k = kEcran;
+            Placer();
             return img;
         }
 

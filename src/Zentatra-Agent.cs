@@ -311,6 +311,8 @@ namespace Zentatra
         public void Demarrer()
         {
             if (actif) return;
+            // The thread of an earlier run leaves its loop before a new one takes the bitmaps.
+            if (fil != null) fil.Join();
             actif = true; forcer = true; enVol = false;
             images = 0; octets = 0; latence = 0;
             debutStats = horloge.Elapsed.TotalMilliseconds;
@@ -550,8 +552,8 @@ namespace Zentatra
                     envoiMs = horloge.Elapsed.TotalMilliseconds;
                     enVol = true;
                     // On a failed send, enVol is cleared and the loop pauses 500 ms before trying
-                    // again.
-                    if (!cnx.EnvoyerBinaire(paquet)) { enVol = false; Thread.Sleep(500); continue; }
+                    // again with a full frame, since the reference already holds the unsent image.
+                    if (!cnx.EnvoyerBinaire(paquet)) { enVol = false; forcer = true; Thread.Sleep(500); continue; }
                     Interlocked.Increment(ref images);
                     Interlocked.Add(ref octets, paquet.Length);
                     // Reads back the width and height that BinaryWriter wrote little-endian in
@@ -669,6 +671,7 @@ namespace Zentatra
 
             var qp = new EncoderParameters(1);
             qp.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, qual);
+            using (qp)
             using (var flux = new MemoryStream())
             using (var sortie = new BinaryWriter(flux))
             {

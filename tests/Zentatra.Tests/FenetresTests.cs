@@ -78,13 +78,19 @@ namespace Zentatra.Tests
         public void Apercu_rend_l_etat_de_la_fenetre_a_l_echelle()
         {
             using (FenetreDialogue f = new FenetreDialogue("Titre", "Texte", "OK", null, "coche", Theme.Signal))
-            using (Bitmap b = f.Apercu(2f))
             {
-                Assert.Equal(new Size(960, 520), b.Size);
-                // The OK brick (306,196 150x44) is orange; the background is dark.
-                Color ok = b.GetPixel(2 * 330, 2 * 205), fond = b.GetPixel(2 * 200, 2 * 230);
-                Assert.True(ok.R > 200 && ok.G < 160 && ok.B < 120, ok.ToString());
-                Assert.True(fond.R < 60 && fond.G < 60, fond.ToString());
+                f.Show();
+                using (Bitmap b = f.Apercu(2f))
+                {
+                    Assert.Equal(new Size(960, 520), b.Size);
+                    // The OK brick (306,196 150x44) is orange; the background is dark.
+                    Color ok = b.GetPixel(2 * 330, 2 * 205), fond = b.GetPixel(2 * 200, 2 * 230);
+                    Assert.True(ok.R > 200 && ok.G < 160 && ok.B < 120, ok.ToString());
+                    Assert.True(fond.R < 60 && fond.G < 60, fond.ToString());
+                }
+                // The window on screen keeps its own scale: its pixel 330,205 is still on OK.
+                Souris(f, "OnMouseDown", 330, 205); Souris(f, "OnMouseUp", 330, 205);
+                Assert.Equal(DialogResult.OK, f.DialogResult);
             }
         }
 

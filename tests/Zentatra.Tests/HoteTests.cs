@@ -99,6 +99,20 @@ namespace Zentatra.Tests
         }
 
         [Fact]
+        public void Capture_arretee_puis_relancee_aussitot_ne_tourne_que_sur_un_fil()
+        {
+            // No relay: each send fails, so the first thread sleeps 500 ms while the capture restarts.
+            Capture c = new Capture(new Connexion("ws://127.0.0.1:9/ws", () => new Dictionary<string, object>()));
+            c.Demarrer();
+            Thread premier = Aide.Champ<Thread>(c, "fil");
+            Thread.Sleep(300);
+            c.Arreter(); c.Demarrer();
+            Thread.Sleep(1500);
+            Assert.False(premier.IsAlive);
+            c.Arreter();
+        }
+
+        [Fact]
         public void Ecrans_liste_et_choix_repartent_d_une_trame_complete()
         {
             using (AgentHote a = new AgentHote())
