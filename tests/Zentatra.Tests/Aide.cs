@@ -48,7 +48,8 @@ namespace Zentatra.Tests
                 var sortie = p.StandardOutput.ReadToEndAsync();
                 string erreurs = p.StandardError.ReadToEnd();
                 Assert.True(p.WaitForExit(ms), "le programme ne s'est pas terminé");
-                return (p.ExitCode, sortie.Result, erreurs);
+                // Mono's X11 keyboard setup now and then prints this line of its own.
+                return (p.ExitCode, sortie.Result, erreurs.Replace("Could not set X locale modifiers\n", ""));
             }
         }
 
