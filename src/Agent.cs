@@ -315,13 +315,13 @@ namespace Zentatra
         /// </summary>
         static RectangleF Bornes(List<PointF> pts, int debut, float marge)
         {
-            float minI = float.MaxValue, minJ = float.MaxValue, maxI = float.MinValue, maxJ = float.MinValue;
+            float minX = float.MaxValue, minY = float.MaxValue, maxX = float.MinValue, maxY = float.MinValue;
             for (int i = debut; i < pts.Count; i++)
             {
-                minI = Math.Min(minI, pts[i].X); minJ = Math.Min(minJ, pts[i].Y);
-                maxI = Math.Max(maxI, pts[i].X); maxJ = Math.Max(maxJ, pts[i].Y);
+                minX = Math.Min(minX, pts[i].X); minY = Math.Min(minY, pts[i].Y);
+                maxX = Math.Max(maxX, pts[i].X); maxY = Math.Max(maxY, pts[i].Y);
             }
-            return RectangleF.FromLTRB(minI - marge, minJ - marge, maxI + marge, maxJ + marge);
+            return RectangleF.FromLTRB(minX - marge, minY - marge, maxX + marge, maxY + marge);
         }
 
         // ---- rendu sur la couche ----

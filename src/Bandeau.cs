@@ -236,20 +236,20 @@ namespace Zentatra
                 // so the technician's name does not touch it.
                 var sf = new StringFormat(StringFormat.GenericTypographic)
                 { FormatFlags = StringFormatFlags.MeasureTrailingSpaces | StringFormatFlags.NoWrap };
-                float bx = 16;
+                float yTexte = 16;
                 using (var b = new SolidBrush(Theme.Texte2))
                 {
                     string tx = "Session en cours avec ";
-                    g.DrawString(tx, cp, b, x, bx, sf); x += g.MeasureString(tx, cp, 1000, sf).Width;
+                    g.DrawString(tx, cp, b, x, yTexte, sf); x += g.MeasureString(tx, cp, 1000, sf).Width;
                     using (var t = new SolidBrush(Theme.Texte))
                     {
                         // A 30-character name becomes its first 21 characters plus an ellipsis, 22
                         // characters in all.
                         string tech = Tech.Length > 22 ? Tech.Substring(0, 21) + "…" : Tech;
-                        g.DrawString(tech, cb, t, x, bx, sf); x += g.MeasureString(tech, cb, 1000, sf).Width + 10;
+                        g.DrawString(tech, cb, t, x, yTexte, sf); x += g.MeasureString(tech, cb, 1000, sf).Width + 10;
                     }
                 }
-                using (var b = new SolidBrush(Theme.Texte3)) g.DrawString("·", cp, b, x, bx, sf);
+                using (var b = new SolidBrush(Theme.Texte3)) g.DrawString("·", cp, b, x, yTexte, sf);
                 x += 12;
                 var ecoule = DateTime.Now - Debut;
                 // Hours come from TotalHours, unpadded and able to exceed 24. 3725 s gives
@@ -258,7 +258,7 @@ namespace Zentatra
                     ? (int)ecoule.TotalHours + ":" + ecoule.Minutes.ToString("00") + ":" + ecoule.Seconds.ToString("00")
                     : ecoule.Minutes.ToString("00") + ":" + ecoule.Seconds.ToString("00");
                 using (var b = new SolidBrush(Theme.Signal))
-                    g.DrawString(chrono, Theme.Mono(13), b, x, bx + 0.5f, sf);
+                    g.DrawString(chrono, Theme.Mono(13), b, x, yTexte + 0.5f, sf);
                 x += g.MeasureString(chrono, Theme.Mono(13), 1000, sf).Width + 10;
                 sf.Dispose();
             }
@@ -266,11 +266,11 @@ namespace Zentatra
             // The x < 300 test keeps the 82-wide badge left of the separator at 386.
             if (Confidentialite && x < 300)
             {
-                var bCool = new RectangleF(x, 14, 82, 22);
-                Theme.Remplir(g, bCool, 11, Theme.Alpha(Theme.Ambre, 0.14));
-                Theme.Contour(g, bCool, 11, Theme.Alpha(Theme.Ambre, 0.4), 1);
-                Theme.Icone(g, "oeil-barre", new RectangleF(bCool.X + 7, bCool.Y + 4, 14, 14), Theme.Ambre, 1.5f);
-                Theme.Espace(g, "MASQUÉ", Theme.Corps(9.5f, true), Theme.Ambre, bCool.X + 25, bCool.Y + 4.5f, 1.2f);
+                var badge = new RectangleF(x, 14, 82, 22);
+                Theme.Remplir(g, badge, 11, Theme.Alpha(Theme.Ambre, 0.14));
+                Theme.Contour(g, badge, 11, Theme.Alpha(Theme.Ambre, 0.4), 1);
+                Theme.Icone(g, "oeil-barre", new RectangleF(badge.X + 7, badge.Y + 4, 14, 14), Theme.Ambre, 1.5f);
+                Theme.Espace(g, "MASQUÉ", Theme.Corps(9.5f, true), Theme.Ambre, badge.X + 25, badge.Y + 4.5f, 1.2f);
             }
             using (var p = new Pen(Theme.Filet)) g.DrawLine(p, 386, 12, 386, 38);
         }

@@ -145,12 +145,12 @@ namespace Zentatra
 
             // Case « demander l'accord de l'utilisateur »
             var cv = bascule.V;
-            var case_ = new RectangleF(30, 458, 40, 22);
+            var caseAccord = new RectangleF(30, 458, 40, 22);
             // cv from 0 to 1 blends the track colour and slides the knob 18 px, from X+11 to X+29;
             // the knob colour switches at the halfway point.
-            Theme.Remplir(g, case_, 11, Theme.Melange(Theme.Relief, Theme.Alpha(Theme.Signal, 0.85), cv));
-            Theme.Contour(g, case_, 11, Color.FromArgb(40, 255, 255, 255), 1f);
-            Theme.Disque(g, new PointF(case_.X + 11 + (float)(18 * cv), case_.Y + 11), 8, cv > 0.5 ? Theme.Encre : Theme.Texte2);
+            Theme.Remplir(g, caseAccord, 11, Theme.Melange(Theme.Relief, Theme.Alpha(Theme.Signal, 0.85), cv));
+            Theme.Contour(g, caseAccord, 11, Color.FromArgb(40, 255, 255, 255), 1f);
+            Theme.Disque(g, new PointF(caseAccord.X + 11 + (float)(18 * cv), caseAccord.Y + 11), 8, cv > 0.5 ? Theme.Encre : Theme.Texte2);
             using (var br = new SolidBrush(Theme.Texte))
                 g.DrawString("Demander l’accord de l’utilisateur", Theme.Corps(13.5f, true), br, 82, 450);
             using (var br = new SolidBrush(Theme.Texte3))

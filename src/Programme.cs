@@ -60,8 +60,8 @@ static class Programme
             // only, so "/mdp:a:b" gives key "mdp" with value "a:b", and "--Accord" gives key
             // "Accord" with an empty value.
             string val = arg.TrimStart('/', '-');
-            int id = val.IndexOf(':');
-            opts[id < 0 ? val : val.Substring(0, id)] = id < 0 ? "" : val.Substring(id + 1);
+            int deuxPoints = val.IndexOf(':');
+            opts[deuxPoints < 0 ? val : val.Substring(0, deuxPoints)] = deuxPoints < 0 ? "" : val.Substring(deuxPoints + 1);
         }
 
         // Precedence is hote, then installer, then desinstaller, then qs, whatever order the
