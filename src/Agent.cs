@@ -76,7 +76,7 @@ namespace Zentatra
         /// </summary>
         class Trait
         {
-            public System.Collections.Generic.List<PointF> Pts = new System.Collections.Generic.List<PointF>();
+            public List<PointF> Pts = new List<PointF>();
             public Color Couleur; public float Epaisseur;
             public RectangleF Bornes = RectangleF.Empty;
         }
@@ -132,7 +132,7 @@ namespace Zentatra
             {
                 // ExStyle de base : layered | toolwindow | noactivate | topmost | transparent (clic traverse)
                 CreateParams cp = base.CreateParams;
-                cp.ExStyle |= unchecked((int)(0x80000 | 0x80 | 0x08000000 | 0x08 | 0x20));
+                cp.ExStyle |= 0x80000 | 0x80 | 0x08000000 | 0x08 | 0x20;
                 return cp;
             }
         }

@@ -143,9 +143,10 @@ namespace Zentatra
                     // Normal and Icone zones are bare at rest and only gain a fill and an outline
                     // once hover passes 0.01.
                     if (chaud > 0.01)
+                    {
                         Theme.Remplir(g, r, rayon, Theme.Alpha(Theme.Relief, 0.95 * chaud));
-                    if (chaud > 0.01)
                         Theme.Contour(g, r, rayon, Color.FromArgb((int)(22 * chaud), 255, 255, 255), 1f);
+                    }
                     encre2 = Theme.Melange(Theme.Texte2, Theme.Texte, chaud);
                     encre = Theme.Melange(Theme.Texte2, Theme.Texte, chaud);
                     if (Teinte != null && Eclat.V > 0.01) { encre2 = Theme.Melange(encre2, Teinte.Value, Eclat.V); encre = encre2; }

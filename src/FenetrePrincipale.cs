@@ -150,7 +150,7 @@ namespace Zentatra
 		{
 			// If the clipboard call throws, the buttons keep their normal look and no restore
 			// timer starts.
-			try { System.Windows.Forms.Clipboard.SetText(texte); } catch { return; }
+			try { Clipboard.SetText(texte); } catch { return; }
 			if (z == btCopier) btCopier.Texte = "Copié dans le presse-papiers";
 			z.Icone = "coche"; z.Teinte = Theme.Signal; z.Eclat.Aller(1, 160);
 			Animer();

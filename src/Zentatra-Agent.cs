@@ -78,7 +78,7 @@ namespace Zentatra
         public void Demarrer()
         {
             // A background thread, so it never keeps the process alive. No method stops it.
-            new Thread(() => Boucle()) { IsBackground = true, Name = "Zentatra-connexion" }.Start();
+            new Thread(Boucle) { IsBackground = true, Name = "Zentatra-connexion" }.Start();
         }
 
         /// <summary>
@@ -108,9 +108,9 @@ namespace Zentatra
                 catch { }
                 finally
                 {
-                    // Both branches raise false, so listeners get a disconnection signal every
-                    // three seconds while the server stays unreachable.
-                    if (Connecte) { Connecte = false; Signaler(false); } else Signaler(false);
+                    // Every attempt ends by raising false, so listeners get a disconnection signal
+                    // every three seconds while the server stays unreachable.
+                    Connecte = false; Signaler(false);
                     try { ws.Dispose(); } catch { }
                 }
                 Thread.Sleep(3000);                    // pause avant de retenter
@@ -282,7 +282,7 @@ namespace Zentatra
         /// The cursor handle whose hotspot is cached in pointChaud, so GetIconInfo runs only when
         /// the cursor shape changes.
         /// </summary>
-        private nint dernierCurseur = IntPtr.Zero;
+        private IntPtr dernierCurseur = IntPtr.Zero;
         private Point pointChaud;
 
         // Latence estimée par la durée aller-retour des envois (EWMA côté agent).
@@ -614,7 +614,7 @@ namespace Zentatra
                                 ? "Écran sécurisé momentanément inaccessible, nouvel essai…"
                                 : "Le poste affiche un écran sécurisé (UAC ou verrouillage) : l’utilisateur doit le valider lui-même en mode QS."));
                     }
-                    System.Threading.Thread.Sleep(500);
+                    Thread.Sleep(500);
                     return null;
                 }
                 // The cursor is drawn on the native image before scaling, so it scales with the
