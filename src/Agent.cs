@@ -545,7 +545,7 @@ namespace Zentatra
                 // agent SYSTEM : WTSLogoffSession ; app (tuteur) : ExitWindowsEx
                 bool fin = agent
                     ? Natif.WTSLogoffSession(IntPtr.Zero, Process.GetCurrentProcess().SessionId, false)
-                    : Natif.ExitWindowsEx(0 /* EWX_LOGOFF */, 0x80000000 /* SHTDN_REASON_FLAG_PLANNED */);
+                    : Natif.ExitWindowsEx(0 /* EWX_LOGOFF */, Natif.SHTDN_REASON_FLAG_PLANNED);
                 // WTSLogoffSession uses the current process's session id; ExitWindowsEx logs off
                 // the caller's own session.
                 if (fin) return true;
@@ -626,7 +626,7 @@ namespace Zentatra
                 Natif.PROCESS_INFORMATION pi;
                 // CreateEnvironmentBlock produces a Unicode block, hence
                 // CREATE_UNICODE_ENVIRONMENT.
-                uint flags = 0x400 /* CREATE_UNICODE_ENVIRONMENT */ | (nouvelleConsole ? 0x10u /* CREATE_NEW_CONSOLE */ : 0u);
+                uint flags = Natif.CREATE_UNICODE_ENVIRONMENT | (nouvelleConsole ? 0x10u /* CREATE_NEW_CONSOLE */ : 0u);
                 // The executable is quoted so a path with spaces parses as one argument.
                 string ligne = "\"" + exe + "\"" + (string.IsNullOrEmpty(args) ? "" : " " + args);
                 if (!Natif.CreateProcessAsUser(jeton, exe, ligne, IntPtr.Zero, IntPtr.Zero, false, flags, env, dossier, ref si, out pi))
