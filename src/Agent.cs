@@ -431,11 +431,11 @@ namespace Zentatra
                     g.DrawLine(p, laser[i - 1].P, laser[i].P);
             }
             // The newest point receives the halo and discs.
-            PointF tot = laser[laser.Count - 1].P;
-            Theme.Halo(g, tot, 24 * s, Theme.Orange, 0.55 * fondu);
-            Theme.Disque(g, tot, 7 * s, Theme.Alpha(Theme.Orange, fondu));
+            PointF dernier = laser[laser.Count - 1].P;
+            Theme.Halo(g, dernier, 24 * s, Theme.Orange, 0.55 * fondu);
+            Theme.Disque(g, dernier, 7 * s, Theme.Alpha(Theme.Orange, fondu));
             // Near-white core with alpha 230 times the fade factor.
-            Theme.Disque(g, tot, 2.6f * s, Color.FromArgb((int)(230 * fondu), 255, 240, 230));
+            Theme.Disque(g, dernier, 2.6f * s, Color.FromArgb((int)(230 * fondu), 255, 240, 230));
         }
 
         /// <summary>
